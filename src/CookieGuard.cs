@@ -8,7 +8,8 @@ using Newtonsoft.Json.Linq;
 
 class CookieGuard
 {
-    private const string apiKey = "APIKEY";
+    private static readonly string apiKey = Environment.GetEnvironmentVariable("VIRUSTOTAL_API_KEY") ?? "APIKEY";
+    private static readonly string apiUrl = Environment.GetEnvironmentVariable("VIRUSTOTAL_API_URL") ?? "https://www.virustotal.com/api/v3";
 
     /// <summary>
     /// Keywords are matched as substrings of lowercased verdicts. Their casing here does not
@@ -91,7 +92,7 @@ class CookieGuard
 
     static void Main()
     {
-        string downloadsFolder = @"C:\Users\ExampleUser\Downloads";
+        string downloadsFolder = Environment.GetEnvironmentVariable("COOKIEGUARD_FOLDER") ?? @"C:\Users\ExampleUser\Downloads";
 
         FileSystemWatcher watcher = new FileSystemWatcher();
         watcher.Path = downloadsFolder;
@@ -124,7 +125,7 @@ class CookieGuard
 
         Console.WriteLine($"🚨 Отправка файла на VirusTotal: {filePath}");
 
-        var client = new RestClient("https://www.virustotal.com/api/v3/files");
+        var client = new RestClient($"{apiUrl}/files");
         var request = new RestRequest();
         request.AddHeader("x-apikey", apiKey);
         request.AddFile("file", filePath);
@@ -154,7 +155,7 @@ class CookieGuard
 
         // An absolute URL on the request replaces the client's base upload URL. This lets the same
         // client be reused for the report call.
-        var reportRequest = new RestRequest($"https://www.virustotal.com/api/v3/analyses/{fileId}", Method.Get);
+        var reportRequest = new RestRequest($"{apiUrl}/analyses/{fileId}", Method.Get);
         reportRequest.AddHeader("x-apikey", apiKey);
         reportRequest.Method = Method.Get;
 
