@@ -96,11 +96,12 @@ class CookieGuard
 
         FileSystemWatcher watcher = new FileSystemWatcher();
         watcher.Path = downloadsFolder;
-        // Only creations of .exe files in the top folder are seen. Renames into .exe raise no
-        // Created event.
+        // Only .exe files in the top folder are seen. A download renamed to .exe on completion
+        // raises Renamed, not Created, so a rename to an .exe name is scanned as well.
         watcher.Filter = "*.exe";
         watcher.IncludeSubdirectories = false;
         watcher.Created += OnCreated;
+        watcher.Renamed += (sender, e) => { if (e.Name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) OnCreated(sender, e); };
         watcher.EnableRaisingEvents = true;
 
         Console.WriteLine("🛡 CookieGuard активен. Ожидание новых файлов...");
@@ -119,6 +120,20 @@ class CookieGuard
 
     private static void ScanFile(string filePath)
     {
+        // A Created event can come while the writer is still copying the file. Such a file cannot
+        // be opened exclusively, so the upload waits until the writer has closed it.
+        while (File.Exists(filePath))
+        {
+            try
+            {
+                using (File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.None)) break;
+            }
+            catch (IOException)
+            {
+                Thread.Sleep(500);
+            }
+        }
+
         // A Created event can arrive after the file has already been moved or deleted. In that
         // case nothing is uploaded.
         if (!File.Exists(filePath)) return;
@@ -149,8 +164,8 @@ class CookieGuard
 
         Console.WriteLine($"✅ Файл отправлен на VirusTotal. ID: {fileId}");
 
-        // The analysis is read once after 10 s. The results contain only the engines that have
-        // reported by then. If none have, the file falls through to the "no threats" message.
+        // The analysis is read once after 10 s. An analysis that is not completed by then is
+        // reported as not found, not as free of threats.
         Thread.Sleep(10000); // Ждём завершения анализа
 
         // An absolute URL on the request replaces the client's base upload URL. This lets the same
@@ -169,7 +184,7 @@ class CookieGuard
         var reportJson = JObject.Parse(reportResponse.Content);
         var results = reportJson["data"]?["attributes"]?["results"];
 
-        if (results == null)
+        if (results == null || reportJson["data"]?["attributes"]?["status"]?.ToString() != "completed")
         {
             Console.WriteLine("⚠️ Отчет о файле не найден.");
             return;
@@ -211,13 +226,22 @@ class CookieGuard
                 // Reading MainModule can throw for protected or system processes. The empty catch
                 // skips those and moves on to the next process.
                 if (!string.IsNullOrEmpty(process.MainModule?.FileName) &&
-                    process.MainModule.FileName.ToLower().EndsWith(fileName))
+                    process.MainModule.FileName.ToLower() == Path.GetFullPath(path).ToLower())
                 {
-                    process.Kill();
+                    try
+                    {
+                        process.Kill();
+                    }
+                    catch
+                    {
+                        Console.WriteLine($"⚠️ Не удалось заблокировать: {process.ProcessName} ({fileName})");
+                        continue;
+                    }
                     Console.WriteLine($"❌ ЗАБЛОКИРОВАНО: {process.ProcessName} ({fileName})");
                 }
             }
             catch { }
+            finally { process.Dispose(); }
         }
     }
 }

@@ -30,8 +30,8 @@ sealed class Run : IDisposable
         WaitFor(ready);
     }
 
-    public static Run StandIn(int port) =>
-        new("stubs/VirusTotal", ["--urls", $"http://127.0.0.1:{port}"], [], "Now listening on");
+    public static Run StandIn(int port, int queueSeconds = 0) =>
+        new("stubs/VirusTotal", ["--urls", $"http://127.0.0.1:{port}", "--QueueSeconds", $"{queueSeconds}"], [], "Now listening on");
 
     public static Run Program(string folder, int port) =>
         new("src", [], new() { ["COOKIEGUARD_FOLDER"] = folder, ["VIRUSTOTAL_API_URL"] = $"http://127.0.0.1:{port}/api/v3" },
