@@ -218,6 +218,7 @@ class CookieGuard
     private static void KillByFilePath(string path)
     {
         string fileName = Path.GetFileName(path).ToLower();
+        string fullPath = Path.GetFullPath(path).ToLower();
 
         foreach (var process in Process.GetProcesses())
         {
@@ -226,7 +227,7 @@ class CookieGuard
                 // Reading MainModule can throw for protected or system processes. The empty catch
                 // skips those and moves on to the next process.
                 if (!string.IsNullOrEmpty(process.MainModule?.FileName) &&
-                    process.MainModule.FileName.ToLower() == Path.GetFullPath(path).ToLower())
+                    process.MainModule.FileName.ToLower() == fullPath)
                 {
                     try
                     {
