@@ -154,15 +154,15 @@ class CookieGuard
         }
 
         var json = JObject.Parse(response.Content);
-        string fileId = json["data"]?["id"]?.ToString();
+        string analysisId = json["data"]?["id"]?.ToString();
 
-        if (string.IsNullOrEmpty(fileId))
+        if (string.IsNullOrEmpty(analysisId))
         {
             Console.WriteLine($"⚠️ Не удалось получить ID файла.");
             return;
         }
 
-        Console.WriteLine($"✅ Файл отправлен на VirusTotal. ID: {fileId}");
+        Console.WriteLine($"✅ Файл отправлен на VirusTotal. ID: {analysisId}");
 
         // The analysis is read once after 10 s. An analysis that is not completed by then is
         // reported as not found, not as free of threats.
@@ -170,7 +170,7 @@ class CookieGuard
 
         // An absolute URL on the request replaces the client's base upload URL. This lets the same
         // client be reused for the report call.
-        var reportRequest = new RestRequest($"{apiUrl}/analyses/{fileId}", Method.Get);
+        var reportRequest = new RestRequest($"{apiUrl}/analyses/{analysisId}", Method.Get);
         reportRequest.AddHeader("x-apikey", apiKey);
         reportRequest.Method = Method.Get;
 
